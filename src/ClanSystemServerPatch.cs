@@ -69,7 +69,7 @@ internal class ClanSystemServerPatch
 
 
                 var clan = entity.Read<ClanEvents_Client.CreateClan_Request>();
-                Logger.Record("Clans", "clan", $"{character.CharacterName} created the \"{clan.ClanName.Value}.\" clan.\n");
+                Logger.Record("Clans", "clan", $"{character.CharacterName} created the \"{clan.ClanName.Value}\" clan.\n");
             break;
             case "Leave":
                 if(!VAMP.Core.EntityManager.Exists(entity)) return;

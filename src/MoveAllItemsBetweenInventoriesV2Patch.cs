@@ -80,17 +80,19 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                 PrefabGUID workstation;
                 InventoryInstanceElement invEntity;
                 DynamicBuffer<InventoryBuffer> invBuffer;
+                // The workstation end of the move: the source when looting, the target when placing.
+                var storage = bIsPlayer ? savedFrom : savedTo;
                 // No slot is checked here because every slot of the source is read below.
-                if(!savedFrom.TryGetComponent<PrefabGUID>(out workstation)
+                if(!storage.TryGetComponent<PrefabGUID>(out workstation)
                     || !savedFrom.TryGetComponent<InventoryInstanceElement>(out invEntity)
                     || !InventoryUtilitiesServer.TryGetInventoryBuffer(VAMP.Core.EntityManager, savedFrom, out invBuffer)) continue;
 
-                // The castle heart is read through the source's CastleHeartConnection.
-                var castleHeart = savedFrom.Read<CastleHeartConnection>().CastleHeartEntity._Entity.Read<CastleHeart>();
+                // The castle heart is read through the workstation's CastleHeartConnection.
+                var castleHeart = storage.Read<CastleHeartConnection>().CastleHeartEntity._Entity.Read<CastleHeart>();
                 var owner = character;
-                if(savedFrom.Has<UserOwner>())
+                if(storage.Has<UserOwner>())
                 {
-                    var x = savedFrom.Read<UserOwner>();
+                    var x = storage.Read<UserOwner>();
                     if(x.Owner._Entity.Exists()) owner = x.Owner._Entity.Read<User>();
                     // owner falls back to the acting user when there is no live owner entity, so
                     // ownerDecay is true then as well as for the actual owner.

@@ -11,7 +11,7 @@ using Unity.Entities;
 
 public class Host
 {
-    public static readonly PrefabGUID StashChest = new(1001), Stone = new(2001), Wood = new(2002), BloodEssence = new(862477668);
+    public static readonly PrefabGUID StashChest = new(1001), Stone = new(2001), Wood = new(2002), BloodEssence = new(862477668), Vampire = new(3001);
     public readonly World World = new("Server");
     int lastNetworkId;
 
@@ -42,7 +42,7 @@ public class Host
         return clan;
     }
 
-    public Entity Player(params InventoryBuffer[] items) => Inventory(New(new PlayerCharacter(), NextId()), items);
+    public Entity Player(params InventoryBuffer[] items) => Inventory(New(new PlayerCharacter(), NextId(), Vampire), items);
 
     public Entity Heart(Entity owner) => Inventory(New(new CastleHeart(), new UserOwner(new(owner))));
 

@@ -82,6 +82,7 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                 DynamicBuffer<InventoryBuffer> invBuffer;
                 // The workstation end of the move: the source when looting, the target when placing.
                 var storage = bIsPlayer ? savedFrom : savedTo;
+                if(!storage.Has<CastleWorkstation>()) continue;
                 // No slot is checked here because every slot of the source is read below.
                 if(!storage.TryGetComponent<PrefabGUID>(out workstation)
                     || !savedFrom.TryGetComponent<InventoryInstanceElement>(out invEntity)
@@ -97,7 +98,7 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                     // owner falls back to the acting user when there is no live owner entity, so
                     // ownerDecay is true then as well as for the actual owner.
                     var ownerDecay = owner == character ? true : false;
-                    if(ownerDecay && !Structs.Settings.LootingDecayedCastle.Value) return;
+                    if(ownerDecay && !Structs.Settings.LootingDecayedCastle.Value) continue;
 
                     // Clan mate
                     var clanMate = false;

@@ -105,7 +105,7 @@ internal class MoveItemBetweenInventoriesSystemPatch
                     var x = savedFrom.Read<UserOwner>();
                     if(x.Owner._Entity.Exists()) owner = x.Owner._Entity.Read<User>();
                     var ownerDecay = owner == character ? true : false;
-                    if(ownerDecay && !Structs.Settings.LootingDecayedCastle.Value) return;
+                    if(ownerDecay && !Structs.Settings.LootingDecayedCastle.Value) continue;
 
                     // Clan mate
                     var clanMate = false;

@@ -55,19 +55,19 @@ internal class NameableInteract
 
             if(renamed.Has<Mountable>())
             {
-                if(!Structs.Settings.HorseRenames.Value) return;
+                if(!Structs.Settings.HorseRenames.Value) continue;
                 Log("horses", $"{character.CharacterName.Value} renamed a horse to \"{renameReq.NewName}\"\n");
-                return;
+                continue;
             } 
             else if(renamed.Has<CastleWorkstation>())
             {
-                if(!Structs.Settings.ContainerRenames.Value) return;
+                if(!Structs.Settings.ContainerRenames.Value) continue;
                 var prefab = renamed.Read<PrefabGUID>();
                 // The prefab name is cleaned and has its spaces removed. The raw GUID hash follows
                 // it in brackets.
                 var name = Core.ServerGameManager.PrefabLookupMap.GetName(prefab).CleanItemName().Replace(" ", "");
                 Log("castles_containers", $"{character.CharacterName.Value} renamed a {name} ({prefab.GuidHash}) to \"{renameReq.NewName}\"\n");
-                return;
+                continue;
             } 
             else
             {

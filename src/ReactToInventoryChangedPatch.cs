@@ -38,7 +38,7 @@ internal class ReactToInventoryChangedPatch
                 }
                 if(inventoryChangedEvent.ChangeType.Equals(InventoryChangedEventType.Removed))
                 {
-                    if(inventoryChangedEvent.Amount == -1) return;
+                    if(inventoryChangedEvent.Amount == -1) continue;
                     Systems.Logger.Record("CastleHeart", "blood_transfer", $"{Mathf.Abs(inventoryChangedEvent.Amount)} Blood Essence has been removed from {owner_user.CharacterName}'s Castle.\n");
                 }
             }

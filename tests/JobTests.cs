@@ -139,7 +139,9 @@ public class JobTests
     public void MoveAll_IntoAnotherClansChest_LogsOnePlacedLinePerFilledSlotOfThePlayer()
     {
         var player = host.Player(new InventoryBuffer(Host.Wood, 3), default, new InventoryBuffer(Host.Stone, 7));
-        Frame(bob, new MoveAllItemsBetweenInventoriesEvent(host.Id(player), host.Id(AlicesChest())));
+        // A move-all between two players, earlier in the frame, is passed over.
+        Frame(bob, new MoveAllItemsBetweenInventoriesEvent(host.Id(host.Player(new InventoryBuffer(Host.Wood, 1))), host.Id(host.Player())),
+            new MoveAllItemsBetweenInventoriesEvent(host.Id(player), host.Id(AlicesChest())));
         Assert.Equal(new[] { "Bob put 3x Ingredient Wood into Alice's Stash Chest.", "Bob put 7x Ingredient Stone into Alice's Stash Chest." },
             Logged("Looting", "placed"));
     }
@@ -151,10 +153,16 @@ public class JobTests
         // With no live owner, the clanless actor Eve stands as the owner.
         var ownerless = host.Chest(heart, Entity.Null, new InventoryBuffer(Host.Stone, 1));
         var take = new MoveItemBetweenInventoriesEvent(host.Id(ownerless), 0, host.Id(host.Player()));
-        WithSetting(Settings.LootingDecayedCastle, false, () => Frame(eve, take));
-        Assert.Empty(Logged("Looting", "looted"));
+        // Only the decayed castle's moves are skipped; the later moves of the same frame are logged.
+        WithSetting(Settings.LootingDecayedCastle, false, () => Frame(eve, take,
+            new MoveAllItemsBetweenInventoriesEvent(host.Id(ownerless), host.Id(host.Player())),
+            new MoveItemBetweenInventoriesEvent(host.Id(AlicesChest()), 2, host.Id(host.Player())),
+            new MoveAllItemsBetweenInventoriesEvent(host.Id(AlicesChest()), host.Id(host.Player()))));
+        string[] fromAlice = ["Eve took 5x Ingredient Wood from Alice's Stash Chest.",
+            "Eve took 20x Ingredient Stone from Alice's Stash Chest.", "Eve took 5x Ingredient Wood from Alice's Stash Chest."];
+        Assert.Equal(fromAlice, Logged("Looting", "looted"));
         Frame(eve, take);
-        Assert.Equal(new[] { "Eve took 1x Ingredient Stone from Eve's Stash Chest (decayed castle)." }, Logged("Looting", "looted"));
+        Assert.Equal([.. fromAlice, "Eve took 1x Ingredient Stone from Eve's Stash Chest (decayed castle)."], Logged("Looting", "looted"));
     }
 
     [Fact]

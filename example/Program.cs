@@ -21,22 +21,22 @@ var chest = host.Chest(heart, alice, new InventoryBuffer(Host.Stone, 20), defaul
 var bobsCharacter = host.Player(new InventoryBuffer(Host.Wood, 3));
 var heartInventory = host.InventoryOf(heart);
 
-// J1: Bob creates a clan and accepts an invite to Night; Alice kicks Carol, then leaves Night.
+// Bob creates a clan and accepts an invite to Night; Alice kicks Carol, then leaves Night.
 host.Raise(bob, new ClanEvents_Client.CreateClan_Request("Dusk"));
 host.Raise(bob, new ClanEvents_Client.ClanInviteResponse(host.Id(night), InviteRequestResponse.Confirm));
 host.Raise(alice, new ClanEvents_Client.Kick_Request(carol.Index));
 host.Raise(alice, new ClanEvents_Client.LeaveClan(host.Id(night)));
-// J2: Bob renames a horse and Alice's chest.
+// Bob renames a horse and Alice's chest.
 host.Raise(bob, new InteractEvents_Client.RenameInteractable(host.Id(host.Horse()), "Shadowfax"));
 host.Update();
 host.Raise(bob, new InteractEvents_Client.RenameInteractable(host.Id(chest), "Mine now"));
-// J3 and J4: Bob takes one stack from Alice's chest, then empties it, then fills it from his inventory.
+// Bob takes one stack from Alice's chest, then empties it, then fills it from his inventory.
 host.Raise(bob, new MoveItemBetweenInventoriesEvent(host.Id(chest), 0, host.Id(bobsCharacter)));
 host.Update();
 host.Raise(bob, new MoveAllItemsBetweenInventoriesEvent(host.Id(chest), host.Id(bobsCharacter)));
 host.Update();
 host.Raise(bob, new MoveAllItemsBetweenInventoriesEvent(host.Id(bobsCharacter), host.Id(chest)));
-// J5: Blood Essence goes into Alice's castle heart, and some is taken out.
+// Blood Essence goes into Alice's castle heart, and some is taken out.
 host.Raise(new InventoryChangedEvent(heartInventory, Host.BloodEssence, 50, InventoryChangedEventType.Inserted));
 host.Update();
 host.Raise(new InventoryChangedEvent(heartInventory, Host.BloodEssence, -20, InventoryChangedEventType.Removed));

@@ -140,7 +140,7 @@ internal class ClanSystemServerPatch
 
                 var kickReq = entity.Read<ClanEvents_Client.Kick_Request>();
                 // The clan named in the entry is the kicker's own clan.
-                var kickedFomClan = character.ClanEntity._Entity.Read<ProjectM.ClanTeam>();
+                var kickedFromClan = character.ClanEntity._Entity.Read<ProjectM.ClanTeam>();
                 var memberStatuses = VAMP.Core.EntityManager.GetBuffer<ProjectM.ClanMemberStatus>(character.ClanEntity._Entity);
                 var syncBuffer = VAMP.Core.EntityManager.GetBuffer<SyncToUserBuffer>(character.ClanEntity._Entity);
                 for (int i = 0; i < memberStatuses.Length; i++)
@@ -150,7 +150,7 @@ internal class ClanSystemServerPatch
                         // The user is taken from the sync buffer at the same index as the matching
                         // member status. The two buffers are read as parallel lists.
                         var user = syncBuffer[i].UserEntity.Read<User>();
-                        Logger.Record("Clans", "clan", $"{user.CharacterName} was kicked from \"{kickedFomClan.Name.Value}\" clan by {character.CharacterName}.\n");
+                        Logger.Record("Clans", "clan", $"{user.CharacterName} was kicked from \"{kickedFromClan.Name.Value}\" clan by {character.CharacterName}.\n");
                         break;
                     }
                 }

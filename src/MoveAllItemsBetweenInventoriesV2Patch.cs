@@ -27,8 +27,8 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
             var savedFrom = Entity.Null;
             var savedTo = Entity.Null;
 
-            var aIsPlayer = false;
-            var bIsPlayer = false;
+            var fromIsPlayer = false;
+            var toIsPlayer = false;
 
             // Moves within a single inventory are ignored.
             if(eventReq.FromInventory.Equals(eventReq.ToInventory)) continue;
@@ -43,13 +43,13 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                 if(savedFrom.Equals(Entity.Null) && eventReq.FromInventory.Normal_Index == workstation.Read<NetworkId>().Normal_Index)
                 {
                     savedFrom = workstation;
-                    aIsPlayer = false;
+                    fromIsPlayer = false;
                 }
 
                 if(savedTo.Equals(Entity.Null) && eventReq.ToInventory.Normal_Index == workstation.Read<NetworkId>().Normal_Index)
                 {
                     savedTo = workstation;
-                    bIsPlayer = false;
+                    toIsPlayer = false;
                 }
             }
 
@@ -63,13 +63,13 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                 if(savedTo.Equals(Entity.Null) && eventReq.ToInventory.Normal_Index == player.Read<NetworkId>().Normal_Index)
                 {
                     savedTo = player;
-                    bIsPlayer = true;
+                    toIsPlayer = true;
                 }
 
                 if(savedFrom.Equals(Entity.Null) && eventReq.FromInventory.Normal_Index == player.Read<NetworkId>().Normal_Index)
                 {
                     savedFrom = player;
-                    aIsPlayer = true;
+                    fromIsPlayer = true;
                 }
             }
 
@@ -78,14 +78,14 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
             if(!savedFrom.Equals(Entity.Null) && !savedTo.Equals(Entity.Null))
             {
                 PrefabGUID workstation;
-                InventoryInstanceElement invEntity;
+                InventoryInstanceElement inventoryInstance;
                 DynamicBuffer<InventoryBuffer> invBuffer;
                 // The workstation end of the move: the source when looting, the target when placing.
-                var storage = bIsPlayer ? savedFrom : savedTo;
+                var storage = toIsPlayer ? savedFrom : savedTo;
                 if(!storage.Has<CastleWorkstation>()) continue;
                 // No slot is checked here because every slot of the source is read below.
                 if(!storage.TryGetComponent<PrefabGUID>(out workstation)
-                    || !savedFrom.TryGetComponent<InventoryInstanceElement>(out invEntity)
+                    || !savedFrom.TryGetComponent<InventoryInstanceElement>(out inventoryInstance)
                     || !InventoryUtilitiesServer.TryGetInventoryBuffer(VAMP.Core.EntityManager, savedFrom, out invBuffer)) continue;
 
                 // The castle heart is read through the workstation's CastleHeartConnection.
@@ -93,8 +93,8 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                 var owner = character;
                 if(storage.Has<UserOwner>())
                 {
-                    var x = storage.Read<UserOwner>();
-                    if(x.Owner._Entity.Exists()) owner = x.Owner._Entity.Read<User>();
+                    var userOwner = storage.Read<UserOwner>();
+                    if(userOwner.Owner._Entity.Exists()) owner = userOwner.Owner._Entity.Read<User>();
                     // owner falls back to the acting user when there is no live owner entity, so
                     // ownerDecay is true then as well as for the actual owner.
                     var ownerDecay = owner == character ? true : false;
@@ -112,23 +112,23 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                         var characterPlayer = PlayerService.PlayerFromUser(character);
                         var ownerPlayer = PlayerService.PlayerFromUser(owner);
                         // Only transfers between a player and a workstation are logged.
-                        if(aIsPlayer && bIsPlayer) continue;
-                        if(!aIsPlayer && !bIsPlayer) continue;
+                        if(fromIsPlayer && toIsPlayer) continue;
+                        if(!fromIsPlayer && !toIsPlayer) continue;
 
                         // Each slot for which TryGetItemAtSlot succeeds gets its own entry. For
                         // example, a chest with 3 filled slots out of 12 writes 3 lines.
                         for (int i = 0; i < invBuffer.Length; i++)
                         {
-                            if(InventoryUtilities.TryGetItemAtSlot(invBuffer, i, out var buffer))
+                            if(InventoryUtilities.TryGetItemAtSlot(invBuffer, i, out var item))
                             {
                                 // A transfer into a player counts as looted, otherwise as placed.
-                                if(bIsPlayer)
+                                if(toIsPlayer)
                                 {
-                                    Looting.Looted(buffer, workstation, clanMate, ownerDecay, castleHeart, characterPlayer, ownerPlayer);
+                                    Looting.Looted(item, workstation, clanMate, ownerDecay, castleHeart, characterPlayer, ownerPlayer);
                                 } 
                                 else
                                 {
-                                    Looting.Placed(buffer, workstation, clanMate, ownerDecay, castleHeart, characterPlayer, ownerPlayer);
+                                    Looting.Placed(item, workstation, clanMate, ownerDecay, castleHeart, characterPlayer, ownerPlayer);
                                 }
                             }
                         }

@@ -29,8 +29,8 @@ internal class MoveItemBetweenInventoriesSystemPatch
             var savedFrom = Entity.Null;
             var savedTo = Entity.Null;
 
-            var aIsPlayer = false;
-            var bIsPlayer = false;
+            var fromIsPlayer = false;
+            var toIsPlayer = false;
 
             // Moves within a single inventory are ignored.
             if(eventReq.FromInventory.Equals(eventReq.ToInventory)) continue;
@@ -45,13 +45,13 @@ internal class MoveItemBetweenInventoriesSystemPatch
                 if(savedFrom.Equals(Entity.Null) && eventReq.FromInventory.Normal_Index == workstation.Read<NetworkId>().Normal_Index)
                 {
                     savedFrom = workstation;
-                    aIsPlayer = false;
+                    fromIsPlayer = false;
                 }
 
                 if(savedTo.Equals(Entity.Null) && eventReq.ToInventory.Normal_Index == workstation.Read<NetworkId>().Normal_Index)
                 {
                     savedTo = workstation;
-                    bIsPlayer = false;
+                    toIsPlayer = false;
                 }
 
                 if(!savedFrom.Equals(Entity.Null) && !savedTo.Equals(Entity.Null)) break;
@@ -67,13 +67,13 @@ internal class MoveItemBetweenInventoriesSystemPatch
                 if(savedTo.Equals(Entity.Null) && eventReq.ToInventory.Normal_Index == player.Read<NetworkId>().Normal_Index)
                 {
                     savedTo = player;
-                    bIsPlayer = true;
+                    toIsPlayer = true;
                 }
 
                 if(savedFrom.Equals(Entity.Null) && eventReq.FromInventory.Normal_Index == player.Read<NetworkId>().Normal_Index)
                 {
                     savedFrom = player;
-                    aIsPlayer = true;
+                    fromIsPlayer = true;
                 }
 
                 if(!savedFrom.Equals(Entity.Null) && !savedTo.Equals(Entity.Null)) break;
@@ -87,12 +87,12 @@ internal class MoveItemBetweenInventoriesSystemPatch
                 if(!savedFrom.Has<CastleWorkstation>()) continue;
 
                 PrefabGUID workstation;
-                InventoryInstanceElement invEntity;
+                InventoryInstanceElement inventoryInstance;
                 DynamicBuffer<InventoryBuffer> invBuffer;
                 // A missing prefab, inventory instance or buffer, or no item at FromSlot, drops
                 // this event without logging.
                 if(!savedFrom.TryGetComponent<PrefabGUID>(out workstation)
-                    || !savedFrom.TryGetComponent<InventoryInstanceElement>(out invEntity)
+                    || !savedFrom.TryGetComponent<InventoryInstanceElement>(out inventoryInstance)
                     || !InventoryUtilitiesServer.TryGetInventoryBuffer(VAMP.Core.EntityManager, savedFrom, out invBuffer)
                     || !InventoryUtilities.TryGetItemAtSlot(invBuffer, eventReq.FromSlot, out var from)) continue;
 
@@ -102,8 +102,8 @@ internal class MoveItemBetweenInventoriesSystemPatch
                 var owner = character;
                 if(savedFrom.Has<UserOwner>())
                 {
-                    var x = savedFrom.Read<UserOwner>();
-                    if(x.Owner._Entity.Exists()) owner = x.Owner._Entity.Read<User>();
+                    var userOwner = savedFrom.Read<UserOwner>();
+                    if(userOwner.Owner._Entity.Exists()) owner = userOwner.Owner._Entity.Read<User>();
                     var ownerDecay = owner == character ? true : false;
                     if(ownerDecay && !Structs.Settings.LootingDecayedCastle.Value) continue;
 
@@ -120,10 +120,10 @@ internal class MoveItemBetweenInventoriesSystemPatch
                         var ownerPlayer = PlayerService.PlayerFromUser(owner);
                         // Only moves between a player and a workstation are logged.
                         // Player-to-player and workstation-to-workstation moves are dropped.
-                        if(aIsPlayer && bIsPlayer) continue;
-                        if(!aIsPlayer && !bIsPlayer) continue;
+                        if(fromIsPlayer && toIsPlayer) continue;
+                        if(!fromIsPlayer && !toIsPlayer) continue;
 
-                        if(bIsPlayer)
+                        if(toIsPlayer)
                         {
                             // A move into a player inventory counts as looted. A move the other
                             // way counts as placed.

@@ -80,13 +80,13 @@ internal class NameableInteract
     /// With RenamesSingleFile on, every category goes to the one "renames" file. Otherwise fileName
     /// picks the file.
     /// </summary>
-    public static void Log(string fileName, string messsage)
+    public static void Log(string fileName, string message)
     {
        if(!Structs.Settings.RenamesSingleFile.Value)
         {
-            CrimsonLog.Systems.Logger.Record("Renames", fileName, messsage);
+            CrimsonLog.Systems.Logger.Record("Renames", fileName, message);
             return;
         }
-        CrimsonLog.Systems.Logger.Record("Renames", "renames", messsage);
+        CrimsonLog.Systems.Logger.Record("Renames", "renames", message);
     }
 }

@@ -29,17 +29,17 @@ internal class ReactToInventoryChangedPatch
                 if(!castle.Has<CastleHeart>()) continue;
                 var owner = castle.Read<UserOwner>();
                 var ch = castle.Read<CastleHeart>();
-                var owner_user = owner.Owner._Entity.Read<User>();
+                var ownerUser = owner.Owner._Entity.Read<User>();
                 if(inventoryChangedEvent.ChangeType.Equals(InventoryChangedEventType.Inserted))
                 {
                     // The amount goes through Mathf.Abs, so an Amount of -50 is written as 50.
-                    Systems.Logger.Record("CastleHeart", "blood_transfer", $"{Mathf.Abs(inventoryChangedEvent.Amount)} Blood Essence has been added to {owner_user.CharacterName}'s Castle.\n");
+                    Systems.Logger.Record("CastleHeart", "blood_transfer", $"{Mathf.Abs(inventoryChangedEvent.Amount)} Blood Essence has been added to {ownerUser.CharacterName}'s Castle.\n");
                     continue;
                 }
                 if(inventoryChangedEvent.ChangeType.Equals(InventoryChangedEventType.Removed))
                 {
                     if(inventoryChangedEvent.Amount == -1) continue;
-                    Systems.Logger.Record("CastleHeart", "blood_transfer", $"{Mathf.Abs(inventoryChangedEvent.Amount)} Blood Essence has been removed from {owner_user.CharacterName}'s Castle.\n");
+                    Systems.Logger.Record("CastleHeart", "blood_transfer", $"{Mathf.Abs(inventoryChangedEvent.Amount)} Blood Essence has been removed from {ownerUser.CharacterName}'s Castle.\n");
                 }
             }
         }

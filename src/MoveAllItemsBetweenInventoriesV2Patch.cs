@@ -97,7 +97,7 @@ internal class MoveAllItemsBetweenInventoriesV2Patch
                     if(userOwner.Owner._Entity.Exists()) owner = userOwner.Owner._Entity.Read<User>();
                     // owner falls back to the acting user when there is no live owner entity, so
                     // ownerDecay is true then as well as for the actual owner.
-                    var ownerDecay = owner == character ? true : false;
+                    var ownerDecay = owner == character;
                     if(ownerDecay && !Structs.Settings.LootingDecayedCastle.Value) continue;
 
                     // Clan mate

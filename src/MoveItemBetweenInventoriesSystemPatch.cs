@@ -104,7 +104,7 @@ internal class MoveItemBetweenInventoriesSystemPatch
                 {
                     var userOwner = savedFrom.Read<UserOwner>();
                     if(userOwner.Owner._Entity.Exists()) owner = userOwner.Owner._Entity.Read<User>();
-                    var ownerDecay = owner == character ? true : false;
+                    var ownerDecay = owner == character;
                     if(ownerDecay && !Structs.Settings.LootingDecayedCastle.Value) continue;
 
                     // Clan mate

@@ -28,7 +28,6 @@ internal class ReactToInventoryChangedPatch
                 // Only inventories owned by a castle heart are logged.
                 if(!castle.Has<CastleHeart>()) continue;
                 var owner = castle.Read<UserOwner>();
-                var ch = castle.Read<CastleHeart>();
                 var ownerUser = owner.Owner._Entity.Read<User>();
                 if(inventoryChangedEvent.ChangeType.Equals(InventoryChangedEventType.Inserted))
                 {
